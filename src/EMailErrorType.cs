@@ -1,0 +1,11 @@
+namespace System.Net.EMail
+{
+  public enum EMailErrorType
+  {
+    ProtocolError,
+    EmptyResponse,
+    UnexpectedResponse,
+    InvalidData,
+    NoUsableAuth,
+  }
+}

@@ -1,0 +1,9 @@
+namespace System.Net.EMail
+{
+  public enum Encryption
+  {
+    None,
+    SSL,
+    StartTLS,
+  }
+}
