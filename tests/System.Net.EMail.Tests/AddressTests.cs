@@ -1,0 +1,45 @@
+using Xunit;
+
+namespace System.Net.EMail.Tests
+{
+	public class AddressTests
+	{
+		[Fact]
+		public void ParsesAndFormatsAddresses()
+		{
+			Assert.Equal("<a@b.org>", EMailAddress.Parse("a@b.org").ToString());
+			Assert.Equal("a@b.org", EMailAddress.Parse("<a@b.org>").Address);
+			var named = EMailAddress.Parse("Ann Example <ann@b.org>");
+			Assert.Equal("Ann Example", named.DisplayName);
+			Assert.Equal("ann@b.org", named.Address);
+			var quoted = EMailAddress.Parse("\"Last, First\" <lf@b.org>");
+			Assert.Equal("Last, First", quoted.DisplayName);
+			Assert.Equal("\"Last, First\" <lf@b.org>", quoted.ToString());
+			Assert.Equal(EMailAddress.Parse("A@B.org"), EMailAddress.Parse("<a@b.org>"));
+			Assert.NotEqual(EMailAddress.Parse("a@b.org"), EMailAddress.Parse("c@b.org"));
+			Assert.False(EMailAddress.TryParse("", out _));
+		}
+
+		[Fact]
+		public void ParsesAndFormatsAddressLists()
+		{
+			var list = EMailAddressList.Parse("a@b.org, \"Last, First\" <lf@b.org>");
+			Assert.Equal(2, list.Count);
+			Assert.Equal("Last, First", list[1].DisplayName);
+			list.Add("c@b.org");
+			Assert.True(list.TryAdd("Dee <d@b.org>"));
+			Assert.False(list.TryAdd(""));
+			Assert.Equal("<a@b.org>, \"Last, First\" <lf@b.org>, <c@b.org>, \"Dee\" <d@b.org>", list.ToString());
+			Assert.True(EMailAddressList.TryParse(list.ToString(), out var again));
+			Assert.Equal(list, again);
+		}
+
+		[Fact]
+		public void MalformedAddressListIsRefused()
+		{
+			Assert.False(EMailAddressList.TryParse("a@b.org, , c@b.org", out var list));
+			Assert.Null(list);
+			Assert.Throws<FormatException>(() => EMailAddressList.Parse("a@b.org, , c@b.org"));
+		}
+	}
+}
