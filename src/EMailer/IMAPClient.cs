@@ -258,6 +258,33 @@ namespace System.Net.EMail
                     this.writer.Flush();
 
                     break;
+                case AuthenticationMethod.SASLPlain:
+                    if (DebugLogger != null)
+                    {
+                        DebugLogger.WriteLine("C: {0} AUTHENTICATE PLAIN", id);
+                        DebugLogger.Flush();
+                    }
+
+                    this.writer.WriteLine("{0} AUTHENTICATE PLAIN", id);
+                    this.writer.Flush();
+
+                    response = this.reader.ReadLine();
+                    if (string.IsNullOrEmpty(response) || !response.StartsWith("+"))
+                    {
+                        throw new EMailException(response, EMailErrorType.UnexpectedResponse);
+                    }
+
+                    if (DebugLogger != null)
+                    {
+                        DebugLogger.WriteLine("S: {0}", response);
+                        DebugLogger.WriteLine("C: *****");
+                        DebugLogger.Flush();
+                    }
+
+                    this.writer.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}\0{0}\0{1}", username, password))));
+                    this.writer.Flush();
+
+                    break;
                 case AuthenticationMethod.Login:
                     if (DebugLogger != null)
                     {
@@ -712,11 +739,11 @@ namespace System.Net.EMail
 
             if (DebugLogger != null)
             {
-                DebugLogger.WriteLine("C: {0} LIST \"{1}\" \"%\"", id, ((SelectedFolder ?? "").Trim('/') + "/").Replace("\"", "\\\""));
+                DebugLogger.WriteLine("C: {0} LIST \"{1}\" \"%\"", id, (string.IsNullOrEmpty(SelectedFolder) ? "" : SelectedFolder.Trim('/') + "/").Replace("\"", "\\\""));
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} LIST \"{1}\" \"%\"", id, ((SelectedFolder ?? "").Trim('/') + "/").Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} LIST \"{1}\" \"%\"", id, (string.IsNullOrEmpty(SelectedFolder) ? "" : SelectedFolder.Trim('/') + "/").Replace("\"", "\\\""));
             this.writer.Flush();
 
             while ((response = this.reader.ReadLine()) != null && !response.StartsWith(id))
@@ -1118,7 +1145,7 @@ namespace System.Net.EMail
                     DebugLogger.Flush();
                 }
 
-                Match m = Regex.Match(response, @"\*\s+([0-9]+)\s+FETCH\s+\(.*\s+FLAGS\s+\(([^\)]*)\)\s*.*\)", RegexOptions.IgnoreCase);
+                Match m = Regex.Match(response, @"\*\s+([0-9]+)\s+FETCH\s+\(.*FLAGS\s+\(([^\)]*)\)\s*.*\)", RegexOptions.IgnoreCase);
                 if (!m.Success)
                 {
                     throw new EMailException(response, EMailErrorType.UnexpectedResponse);
@@ -1211,7 +1238,7 @@ namespace System.Net.EMail
                         DebugLogger.Flush();
                     }
 
-                    msgStr.AppendLine(response);
+                    msgStr.Append(response).Append("\r\n");
                 }
 
                 if (response != null)
@@ -1234,7 +1261,7 @@ namespace System.Net.EMail
                             DebugLogger.Flush();
                         }
 
-                        msgStr.AppendLine(response.Substring(0, take));
+                        msgStr.Append(response.Substring(0, take)).Append("\r\n");
                     }
                     else
                     {
@@ -1244,7 +1271,7 @@ namespace System.Net.EMail
                             DebugLogger.Flush();
                         }
 
-                        msgStr.AppendLine(response);
+                        msgStr.Append(response).Append("\r\n");
 
                         response = this.reader.ReadLine();
 
@@ -1355,7 +1382,7 @@ namespace System.Net.EMail
                         DebugLogger.Flush();
                     }
 
-                    msgStr.AppendLine(response);
+                    msgStr.Append(response).Append("\r\n");
                 }
 
                 if (response != null)
@@ -1378,7 +1405,7 @@ namespace System.Net.EMail
                             DebugLogger.Flush();
                         }
 
-                        msgStr.AppendLine(response.Substring(0, take));
+                        msgStr.Append(response.Substring(0, take)).Append("\r\n");
                     }
                     else
                     {
@@ -1388,7 +1415,7 @@ namespace System.Net.EMail
                             DebugLogger.Flush();
                         }
 
-                        msgStr.AppendLine(response);
+                        msgStr.Append(response).Append("\r\n");
 
                         response = this.reader.ReadLine();
 

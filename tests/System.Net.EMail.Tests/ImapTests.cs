@@ -18,7 +18,7 @@ namespace System.Net.EMail.Tests
 		[Theory]
 		[InlineData(Encryption.None, Servers.Imap, AuthenticationMethod.Login)]
 		[InlineData(Encryption.StartTLS, Servers.Imap, AuthenticationMethod.SASLLogin)]
-		[InlineData(Encryption.SSL, Servers.Imaps, AuthenticationMethod.Login)]
+		[InlineData(Encryption.SSL, Servers.Imaps, AuthenticationMethod.SASLPlain)]
 		public void LogsIn(Encryption encryption, ushort port, AuthenticationMethod method)
 		{
 			using (var imap = new IMAPClient())
@@ -32,6 +32,7 @@ namespace System.Net.EMail.Tests
 		[Theory]
 		[InlineData(AuthenticationMethod.Login)]
 		[InlineData(AuthenticationMethod.SASLLogin)]
+		[InlineData(AuthenticationMethod.SASLPlain)]
 		public void RefusedLoginThrows(AuthenticationMethod method)
 		{
 			using (var imap = new IMAPClient())
@@ -51,6 +52,9 @@ namespace System.Net.EMail.Tests
 				imap.CreateFolder(name);
 				imap.CreateFolder(name + "/Child");
 				imap.RenameFolder(name + "/Child", name + "/Renamed");
+				var top = imap.ListFolders();
+				Assert.Contains(top, f => f.Name == "INBOX");
+				Assert.Contains(top, f => f.Name == name);
 				imap.SelectFolder(name);
 				Assert.Equal(name, imap.SelectedFolder);
 				var child = Assert.Single(imap.ListFolders());
@@ -71,14 +75,20 @@ namespace System.Net.EMail.Tests
 				imap.CreateFolder(name + "/Copies");
 				imap.SelectedFolder = name;
 				imap.AppendMessage(Servers.Message("first", "one"));
-				imap.AppendMessage(Servers.Message("second", "two"));
+				imap.AppendMessage(Servers.Message("second", "two\r\nlines"));
 				var uids = imap.UniqueId();
 				Assert.Equal(new[] { 1, 2 }, uids.Keys.OrderBy(k => k));
 				Assert.Equal(uids[2], imap.UniqueId(2));
+				Assert.Equal("first", Servers.Subject(imap.Fetch(1)));
+				Assert.Equal("two\r\nlines\r\n", imap.Fetch(uids[2]).Body.ToString());
+				Assert.Equal(new[] { "first", "second" }, imap.Fetch(new[] { 1, 2 }).OrderBy(m => m.Key).Select(m => Servers.Subject(m.Value)));
+				Assert.Equal(new[] { "one\r\n", "two\r\nlines\r\n" }, imap.Fetch(new[] { uids[1], uids[2] }).OrderBy(m => m.Key).Select(m => m.Value.Body.ToString()));
 
 				imap.AddFlags(uids[1], new[] { @"\Flagged" });
 				imap.AddFlags(2, new[] { @"\Deleted" });
 				Assert.Contains(@"\Flagged", imap.GetFlags(uids[1]));
+				Assert.Contains(@"\Flagged", imap.GetFlags(1));
+				Assert.Contains(@"\Deleted", imap.GetFlags(new[] { 1, 2 }).Single(f => f.Key == 2).Value);
 				Assert.Contains(@"\Deleted", imap.GetFlags(uids[2]));
 
 				imap.CopyMessage(1, name + "/Copies");
