@@ -188,7 +188,6 @@ namespace System.Net.EMail
 					sb.Append("--" + boundary);
 					sb.Append("\r\n");
 					sb.Append(Parts[i].ToString());
-					sb.Append("\r\n");
 				}
 				sb.Append("--" + boundary + "--");
 				sb.Append("\r\n.\r\n");
