@@ -90,6 +90,9 @@ namespace System.Net.EMail
 				}
 				while (tryingLine.Length == 0);
 
+				if (line == null)
+					return msg;
+
 				if (line.Length < 3)
 					throw new FormatException();
 

@@ -303,7 +303,10 @@ namespace System.Net.EMail {
 				else
 					throw new EMailException(response, EMailErrorType.UnexpectedResponse);
 			}
-			return EMailMessage.Load(reader);
+			var text = new StringBuilder();
+			while((response = reader.ReadLine()) != null && response != ".")
+				text.Append(response).Append("\r\n");
+			return EMailMessage.LoadString(text.ToString());
 		}
 
 		/// <summary>

@@ -15,7 +15,7 @@ namespace System.Net.EMail.Tests
 			Assert.Equal("Content-Type: text/plain\r\nX-Mailer: test", headers.ToString());
 		}
 
-		const string Multipart =
+		internal const string Multipart =
 			"Subject: parts\r\nContent-Type: multipart/mixed;\r\n boundary=\"XyZ\"\r\n\r\n" +
 			"--XyZ\r\nContent-Type: text/plain\r\n\r\nfirst\r\n" +
 			"--XyZ\r\nContent-Type: text/html\r\n\r\n<p>second</p>\r\n--XyZ--\r\n";

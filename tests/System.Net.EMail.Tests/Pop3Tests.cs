@@ -44,6 +44,25 @@ namespace System.Net.EMail.Tests
 		}
 
 		[Fact]
+		public void MultipartMessageLeavesSessionUsable()
+		{
+			Servers.Deliver(EMailMessage.LoadString(MessageTests.Multipart));
+			using (var pop = new POP3Client())
+			{
+				pop.Connect(Servers.Host, Servers.Pop3);
+				pop.Login(Servers.User, Servers.Password);
+				int id = pop.List().Keys.Max();
+				Assert.Equal("<p>second</p>\r\n", pop.Retrieve(id).Parts[1].Body.ToString());
+				var headers = pop.Retrieve(id, 0);
+				Assert.Equal("parts", Servers.Subject(headers));
+				Assert.Empty(headers.Parts);
+				Assert.Equal("first\r\n", pop.Retrieve(id, 4).Parts[0].Body.ToString());
+				Assert.Contains(id, pop.UniqueId().Keys);
+				pop.Quit();
+			}
+		}
+
+		[Fact]
 		public void RefusedLoginThrows()
 		{
 			using (var pop = new POP3Client())
