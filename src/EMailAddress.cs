@@ -77,6 +77,7 @@ namespace System.Net.EMail
 		{
 			Address = reader.GetAttribute("Address");
 			DisplayName = reader.GetAttribute("DisplayName");
+			reader.Skip();
 		}
 
 		public override string ToString()

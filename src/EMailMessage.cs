@@ -168,9 +168,16 @@ namespace System.Net.EMail
 				sb.Append("\r\n");
 			}
 
+			if (Parts.Count > 0 && !Headers.Any(q => q.Key.ToLower().Equals("content-type")))
+			{
+				sb.AppendFormat("Content-Type: multipart/mixed; boundary=\"{0}\"", boundary);
+				sb.Append("\r\n");
+			}
+
 			sb.Append("\r\n");
 
-			if (Parts.Count > 0)
+			var parts = new List<EMailMessagePart>(Parts);
+			if (parts.Count > 0)
 			{
 				if (Body.Length > 0)
 				{
@@ -182,15 +189,15 @@ namespace System.Net.EMail
 					else
 						part.Headers.Add("Content-Type", "text/plain");
 
-					Parts.Insert(0, part);
+					parts.Insert(0, part);
 				}
 
 
-				for (int i = 0; i < Parts.Count; i++)
+				for (int i = 0; i < parts.Count; i++)
 				{
 					sb.Append("--" + boundary);
 					sb.Append("\r\n");
-					sb.Append(Parts[i].ToString());
+					sb.Append(parts[i].ToString());
 				}
 				sb.Append("--" + boundary + "--");
 				sb.Append("\r\n.\r\n");

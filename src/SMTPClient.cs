@@ -470,9 +470,9 @@ namespace System.Net.EMail
       if (!this.ehlo_sent && !this.helo_sent)
         this.SendHelo();
 
-      this.DebugLogger?.WriteLine("C: MAIL FROM: {0}", from);
+      this.DebugLogger?.WriteLine("C: MAIL FROM: <{0}>", from.Address);
       this.DebugLogger?.Flush();
-      this.writer.WriteLine("MAIL FROM: {0}", from);
+      this.writer.WriteLine("MAIL FROM: <{0}>", from.Address);
       this.writer.Flush();
 
       string response = this.reader.ReadLine();
@@ -506,9 +506,9 @@ namespace System.Net.EMail
 
       foreach (EMailAddress receipient in receipients)
       {
-        this.DebugLogger?.WriteLine("C: RCPT TO {0}", receipient);
+        this.DebugLogger?.WriteLine("C: RCPT TO <{0}>", receipient.Address);
         this.DebugLogger?.Flush();
-        this.writer.WriteLine("RCPT TO: {0}", receipient);
+        this.writer.WriteLine("RCPT TO: <{0}>", receipient.Address);
         this.writer.Flush();
 
         response = this.reader.ReadLine();

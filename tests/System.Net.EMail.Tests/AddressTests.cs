@@ -1,9 +1,25 @@
+using System.IO;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace System.Net.EMail.Tests
 {
+	public class Letter
+	{
+		public EMailAddress From { get; set; }
+		public EMailAddressList To { get; set; }
+	}
+
 	public class AddressTests
 	{
+		static T RoundTrip<T>(T value)
+		{
+			var serializer = new XmlSerializer(typeof(T));
+			var xml = new StringWriter();
+			serializer.Serialize(xml, value);
+			return (T)serializer.Deserialize(new StringReader(xml.ToString()));
+		}
+
 		[Fact]
 		public void ParsesAndFormatsAddresses()
 		{
@@ -32,6 +48,18 @@ namespace System.Net.EMail.Tests
 			Assert.Equal("<a@b.org>, \"Last, First\" <lf@b.org>, <c@b.org>, \"Dee\" <d@b.org>", list.ToString());
 			Assert.True(EMailAddressList.TryParse(list.ToString(), out var again));
 			Assert.Equal(list, again);
+		}
+
+		[Fact]
+		public void AddressesRoundTripThroughXml()
+		{
+			var ann = EMailAddress.Parse("\"Ann Example\" <ann@b.org>");
+			var list = EMailAddressList.Parse("a@b.org, \"Last, First\" <lf@b.org>");
+			Assert.Equal(ann, RoundTrip(ann));
+			Assert.Equal(list, RoundTrip(list));
+			var letter = RoundTrip(new Letter { From = ann, To = list });
+			Assert.Equal(ann, letter.From);
+			Assert.Equal(list, letter.To);
 		}
 
 		[Fact]

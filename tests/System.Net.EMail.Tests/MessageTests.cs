@@ -21,6 +21,31 @@ namespace System.Net.EMail.Tests
 			"--XyZ\r\nContent-Type: text/html\r\n\r\n<p>second</p>\r\n--XyZ--\r\n";
 
 		[Fact]
+		public void ComposedMessageLoadsBack()
+		{
+			var bytes = new byte[700];
+			new Random(7).NextBytes(bytes);
+			var file = new FileInfo(Path.Combine(Path.GetTempPath(), "attachment.bin"));
+			File.WriteAllBytes(file.FullName, bytes);
+			var msg = new EMailMessage();
+			msg.Headers.Add("subject", "composed");
+			msg.Body.Append("Hello\r\n");
+			msg.Parts.Add(file.ToAttachment());
+			Assert.Equal(msg.ToString(), msg.ToString());
+
+			var saved = new MemoryStream();
+			msg.Save(saved);
+			saved.Position = 0;
+			var loaded = EMailMessage.Load(saved);
+			Assert.Equal("composed", loaded.Headers[0].Value);
+			Assert.Equal(msg.MultipartBoundary, loaded.MultipartBoundary);
+			Assert.Equal(2, loaded.Parts.Count);
+			Assert.Equal("Hello\r\n", loaded.Parts[0].Body.ToString());
+			Assert.Equal(msg.Parts[0].Headers, loaded.Parts[1].Headers);
+			Assert.Equal(bytes, Convert.FromBase64String(loaded.Parts[1].Body.ToString()));
+		}
+
+		[Fact]
 		public void LoadsSingleAndMultipartMessages()
 		{
 			var single = EMailMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(

@@ -19,7 +19,7 @@ namespace System.Net.EMail.Tests
 			{
 				smtp.Connect(Servers.Host, port, encryption);
 				smtp.Login(Servers.User, Servers.Password);
-				smtp.SendMail(Servers.Address, new[] { Servers.Address, EMailAddress.Parse("other@localhost") }, Servers.Message(subject, "hello"));
+				smtp.SendMail(EMailAddress.Parse("\"Test User\" <test@localhost>"), new[] { Servers.Address, EMailAddress.Parse("Other <other@localhost>") }, Servers.Message(subject, "hello"));
 				smtp.Quit();
 			}
 			Assert.Contains("C: " + auth, log.ToString());
