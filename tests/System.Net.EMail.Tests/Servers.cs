@@ -1,5 +1,3 @@
-using System.IO;
-using System.Net.EMail;
 using Xunit;
 
 // The tests that talk to servers share one mailbox, so they run one at a time.
