@@ -25,7 +25,7 @@ namespace System.Net.EMail
 
 		public static EMailMessage Load(Stream stream)
 		{
-			using (TextReader sr = new StreamReader(stream, Encoding.ASCII, false, 65535, true))
+			using (TextReader sr = new StreamReader(stream, Encoding.UTF8, false, 65535, true))
 				return Load(sr);
 		}
 
@@ -44,7 +44,7 @@ namespace System.Net.EMail
 					break;
 
 				m = headerRX.Match(line);
-				if (m.Success)
+				if (m.Success && !char.IsWhiteSpace(line[0]))
 					msg.Headers.Add(m.Groups[1].Value, m.Groups[2].Value);
 				else
 				{
@@ -78,7 +78,7 @@ namespace System.Net.EMail
 				if (msg.Headers.Where(q => q.Key.ToLower().Equals("mime-version")).Count() <= 0)
 					msg.Headers.Add("MIME-Version", "1.0");
 
-				//Skip blank lines
+				//Skip blank lines and the preamble
 				string tryingLine;
 				do
 				{
@@ -88,7 +88,7 @@ namespace System.Net.EMail
 					tryingLine = line.Trim();
 					line = tryingLine;
 				}
-				while (tryingLine.Length == 0);
+				while (!tryingLine.StartsWith("--"));
 
 				if (line == null)
 					return msg;
@@ -115,7 +115,7 @@ namespace System.Net.EMail
 			{
 				while ((line = reader.ReadLine()) != null)
 				{
-					if (line == ".")
+					if (line == "." && reader.Peek() < 0)
 						break;
 
 					msg.Body.Append(line);
@@ -134,7 +134,7 @@ namespace System.Net.EMail
 
 		public void Save(Stream stream)
 		{
-			using (TextWriter tw = new StreamWriter(stream, Encoding.ASCII, 65535, true))
+			using (TextWriter tw = new StreamWriter(stream, new UTF8Encoding(false), 65535, true))
 				Save(tw);
 		}
 

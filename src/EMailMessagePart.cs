@@ -22,7 +22,7 @@ namespace System.Net.EMail
 
 		public static EMailMessagePart Load(Stream stream, string boundary, out bool isLast)
 		{
-			using (TextReader sr = new StreamReader(stream, Encoding.ASCII, false, 65535, true))
+			using (TextReader sr = new StreamReader(stream, Encoding.UTF8, false, 65535, true))
 				return Load(sr, boundary, out isLast);
 		}
 
@@ -39,7 +39,7 @@ namespace System.Net.EMail
 					break;
 
 				m = headerRX.Match(line);
-				if (m.Success)
+				if (m.Success && !char.IsWhiteSpace(line[0]))
 					part.Headers.Add(m.Groups[1].Value, m.Groups[2].Value);
 				else
 				{
@@ -77,7 +77,7 @@ namespace System.Net.EMail
 
 		public void Save(Stream stream)
 		{
-			using (TextWriter tw = new StreamWriter(stream, Encoding.ASCII, 65535, true))
+			using (TextWriter tw = new StreamWriter(stream, new UTF8Encoding(false), 65535, true))
 				Save(tw);
 		}
 

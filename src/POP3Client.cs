@@ -74,22 +74,22 @@ namespace System.Net.EMail {
 				default:
 				case Encryption.None:
 					stream = tcp.GetStream();
-					reader = new StreamReader(stream, Encoding.ASCII, false, 65535, true);
-					writer = new StreamWriter(stream, Encoding.ASCII, 65535, true) { NewLine = "\r\n" };
+					reader = new StreamReader(stream, Encoding.UTF8, false, 65535, true);
+					writer = new StreamWriter(stream, new UTF8Encoding(false), 65535, true) { NewLine = "\r\n" };
 					break;
 				case Encryption.SSL: {
 					var ssl = new SslStream(tcp.GetStream());
 					stream = ssl;
 					ssl.AuthenticateAsClient(hostname);
-					reader = new StreamReader(stream, Encoding.ASCII, false, 65535, true);
-					writer = new StreamWriter(stream, Encoding.ASCII, 65535, true) { NewLine = "\r\n" };
+					reader = new StreamReader(stream, Encoding.UTF8, false, 65535, true);
+					writer = new StreamWriter(stream, new UTF8Encoding(false), 65535, true) { NewLine = "\r\n" };
 					break;
 				}
 				case Encryption.StartTLS:
 					// POP3 uses STLS for StartTLS / initial TLS exchange
 					stream = tcp.GetStream();
-					reader = new StreamReader(stream, Encoding.ASCII, false, 65535, true);
-					writer = new StreamWriter(stream, Encoding.ASCII, 65535, true) { NewLine = "\r\n" };
+					reader = new StreamReader(stream, Encoding.UTF8, false, 65535, true);
+					writer = new StreamWriter(stream, new UTF8Encoding(false), 65535, true) { NewLine = "\r\n" };
 
 					// 1. Welcome message
 					response = reader.ReadLine();
@@ -129,8 +129,8 @@ namespace System.Net.EMail {
 					var encrypted = new SslStream(tcp.GetStream());
 					stream = encrypted;
 					encrypted.AuthenticateAsClient(hostname);
-					reader = new StreamReader(stream, Encoding.ASCII, false, 65535, true);
-					writer = new StreamWriter(stream, Encoding.ASCII, 65535, true) { NewLine = "\r\n" };
+					reader = new StreamReader(stream, Encoding.UTF8, false, 65535, true);
+					writer = new StreamWriter(stream, new UTF8Encoding(false), 65535, true) { NewLine = "\r\n" };
 					break;
 			}
 
@@ -305,7 +305,7 @@ namespace System.Net.EMail {
 			}
 			var text = new StringBuilder();
 			while((response = reader.ReadLine()) != null && response != ".")
-				text.Append(response).Append("\r\n");
+				text.Append(response.StartsWith(".") ? response.Substring(1) : response).Append("\r\n");
 			return EMailMessage.LoadString(text.ToString());
 		}
 

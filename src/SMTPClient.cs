@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 
 namespace System.Net.EMail
@@ -71,7 +72,7 @@ namespace System.Net.EMail
         ((SslStream)str).AuthenticateAsClient(this.hostname);
 
         this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-        this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+        this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
         {
           NewLine = "\r\n",
         };
@@ -81,7 +82,7 @@ namespace System.Net.EMail
         this.stream = this.tcp.GetStream();
 
         this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-        this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+        this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
         {
           NewLine = "\r\n",
         };
@@ -156,7 +157,7 @@ namespace System.Net.EMail
         ((SslStream)this.stream).AuthenticateAsClient(this.hostname);
 
         this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-        this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+        this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
         {
           NewLine = "\r\n"
         };
@@ -168,7 +169,7 @@ namespace System.Net.EMail
         this.stream = this.tcp.GetStream();
 
         this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-        this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+        this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
         {
           NewLine = "\r\n"
         };
@@ -577,7 +578,7 @@ namespace System.Net.EMail
 
       this.DebugLogger?.WriteLine("C: *****");
       this.DebugLogger?.Flush();
-      this.writer.Write(msg.ToString((string)null));
+      this.writer.Write(Regex.Replace(msg.ToString((string)null), @"^\.(?!\r\n\z)", "..", RegexOptions.Multiline));
       this.writer.Flush();
 
       response = this.reader.ReadLine();

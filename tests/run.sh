@@ -26,6 +26,7 @@ fi
 cp "$run/ca.crt" /usr/local/share/ca-certificates/system-net-email-test-ca.crt
 update-ca-certificates >/dev/null 2>&1
 echo "$user:{PLAIN}$password" > "$run/users"
+echo 'quoting:{PLAIN}pa\ss"wörd' >> "$run/users"
 chown -R mail:mail "$run/Maildir"
 chmod 644 "$run/server.key"
 

@@ -74,8 +74,8 @@ namespace System.Net.EMail
                 this.stream = new SslStream(this.tcp.GetStream());
                 ((SslStream)this.stream).AuthenticateAsClient(this.hostname);
 
-                this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-                this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+                this.reader = new StreamReader(this.stream, Encoding.GetEncoding("ISO-8859-1"), false, 65535, true);
+                this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
                 {
                     NewLine = "\r\n"
                 };
@@ -83,8 +83,8 @@ namespace System.Net.EMail
             else if (this.Encryption == Encryption.StartTLS)
             {
                 this.stream = this.tcp.GetStream();
-                this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-                this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+                this.reader = new StreamReader(this.stream, Encoding.GetEncoding("ISO-8859-1"), false, 65535, true);
+                this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
                 {
                     NewLine = "\r\n"
                 };
@@ -151,8 +151,8 @@ namespace System.Net.EMail
                 this.stream = new SslStream(this.tcp.GetStream());
                 ((SslStream)this.stream).AuthenticateAsClient(this.hostname);
 
-                this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-                this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+                this.reader = new StreamReader(this.stream, Encoding.GetEncoding("ISO-8859-1"), false, 65535, true);
+                this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
                 {
                     NewLine = "\r\n"
                 };
@@ -160,8 +160,8 @@ namespace System.Net.EMail
             else
             {
                 this.stream = this.tcp.GetStream();
-                this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
-                this.writer = new StreamWriter(this.stream, Encoding.ASCII, 65535, true)
+                this.reader = new StreamReader(this.stream, Encoding.GetEncoding("ISO-8859-1"), false, 65535, true);
+                this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
                 {
                     NewLine = "\r\n"
                 };
@@ -292,7 +292,7 @@ namespace System.Net.EMail
                         DebugLogger.Flush();
                     }
 
-                    this.writer.WriteLine("{0} LOGIN \"{1}\" \"{2}\"", id, username.Replace("\"", "\\\""), password.Replace("\"", "\\\""));
+                    this.writer.WriteLine("{0} LOGIN \"{1}\" \"{2}\"", id, username.Replace("\\", "\\\\").Replace("\"", "\\\""), password.Replace("\\", "\\\\").Replace("\"", "\\\""));
                     this.writer.Flush();
 
                     break;
@@ -335,15 +335,15 @@ namespace System.Net.EMail
 
             if (DebugLogger != null)
             {
-                DebugLogger.WriteLine("C: {0} APPEND \"{1}\" {{{2}}}", id, selectedFolder.Replace("\"", "\\\""), content.Length);
+                DebugLogger.WriteLine("C: {0} APPEND \"{1}\" {{{2}}}", id, selectedFolder.Replace("\"", "\\\""), Encoding.UTF8.GetByteCount(content));
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} APPEND \"{1}\" {{{2}}}", id, selectedFolder.Replace("\"", "\\\""), content.Length);
+            this.writer.WriteLine("{0} APPEND \"{1}\" {{{2}}}", id, selectedFolder.Replace("\\", "\\\\").Replace("\"", "\\\""), Encoding.UTF8.GetByteCount(content));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
-            if (response != null && response.ToUpper().StartsWith("+ OK"))
+            if (response != null && response.StartsWith("+"))
             {
                 this.writer.WriteLine(content);
                 this.writer.Flush();
@@ -585,7 +585,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} COPY {1} \"{2}\"", id2, id, targetFolder.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} COPY {1} \"{2}\"", id2, id, targetFolder.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
@@ -624,7 +624,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} UID COPY {1} \"{2}\"", id, uid, targetFolder.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} UID COPY {1} \"{2}\"", id, uid, targetFolder.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
@@ -663,7 +663,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} SELECT \"{1}\"", id, folderName.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} SELECT \"{1}\"", id, folderName.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             while ((response = this.reader.ReadLine()) != null && !response.StartsWith(id))
@@ -743,7 +743,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} LIST \"{1}\" \"%\"", id, (string.IsNullOrEmpty(SelectedFolder) ? "" : SelectedFolder.Trim('/') + "/").Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} LIST \"{1}\" \"%\"", id, (string.IsNullOrEmpty(SelectedFolder) ? "" : SelectedFolder.Trim('/') + "/").Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             while ((response = this.reader.ReadLine()) != null && !response.StartsWith(id))
@@ -766,13 +766,19 @@ namespace System.Net.EMail
                     }
                 }
 
-                Match m = Regex.Match(response, @"\*\s+LIST\s+\(([^\)]+)\)\s+((?:""[^""]+""|^[^\s]+))\s+(.*)$", RegexOptions.IgnoreCase);
+                Match m = Regex.Match(response, @"\*\s+LIST\s+\(([^\)]+)\)\s+((?:""[^""]+""|[^\s]+))\s+(.*)$", RegexOptions.IgnoreCase);
                 if (!m.Success)
                 {
                     throw new EMailException(response, EMailErrorType.UnexpectedResponse);
                 }
 
-                folders.Add(new FolderInfo(m.Groups[3].Value, Regex.Split(m.Groups[1].Value, @"[\s]+")));
+                string name = m.Groups[3].Value;
+                if (name.StartsWith("\""))
+                {
+                    name = Regex.Replace(name.Substring(1, name.Length - 2), @"\\(.)", "$1");
+                }
+
+                folders.Add(new FolderInfo(name, Regex.Split(m.Groups[1].Value, @"[\s]+")));
             }
 
             if (DebugLogger != null)
@@ -811,7 +817,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} CREATE \"{1}\"", id, name.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} CREATE \"{1}\"", id, name.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
@@ -850,7 +856,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} DELETE \"{1}\"", id, name.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} DELETE \"{1}\"", id, name.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
@@ -889,7 +895,7 @@ namespace System.Net.EMail
                 DebugLogger.Flush();
             }
 
-            this.writer.WriteLine("{0} RENAME \"{1}\" \"{2}\"", id, name.Replace("\"", "\\\""), newname.Replace("\"", "\\\""));
+            this.writer.WriteLine("{0} RENAME \"{1}\" \"{2}\"", id, name.Replace("\\", "\\\\").Replace("\"", "\\\""), newname.Replace("\\", "\\\\").Replace("\"", "\\\""));
             this.writer.Flush();
 
             response = this.reader.ReadLine();
@@ -1299,7 +1305,7 @@ namespace System.Net.EMail
                     throw new EMailException(response, EMailErrorType.EmptyResponse);
                 }
 
-                msgs[uid] = EMailMessage.LoadString(msgStr.ToString());
+                msgs[uid] = EMailMessage.LoadString(Encoding.UTF8.GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(msgStr.ToString())));
             }
             if (DebugLogger != null)
             {
@@ -1443,7 +1449,7 @@ namespace System.Net.EMail
                     throw new EMailException(response, EMailErrorType.EmptyResponse);
                 }
 
-                msgs[id2] = EMailMessage.LoadString(msgStr.ToString());
+                msgs[id2] = EMailMessage.LoadString(Encoding.UTF8.GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(msgStr.ToString())));
             }
 
             if (DebugLogger != null)

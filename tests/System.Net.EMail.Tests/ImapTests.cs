@@ -28,6 +28,17 @@ namespace System.Net.EMail.Tests
 			}
 		}
 
+		[Fact]
+		public void LogsInWithPasswordThatNeedsQuoting()
+		{
+			using (var imap = new IMAPClient())
+			{
+				imap.Connect(Servers.Host, Servers.Imap);
+				imap.Login(Servers.QuotingUser, Servers.QuotingPassword);
+				imap.SelectFolder("INBOX");
+			}
+		}
+
 		[Theory]
 		[InlineData(AuthenticationMethod.Login)]
 		[InlineData(AuthenticationMethod.SASLLogin)]
@@ -45,7 +56,7 @@ namespace System.Net.EMail.Tests
 		[Fact]
 		public void ManagesFolders()
 		{
-			var name = "F" + Guid.NewGuid().ToString("N");
+			var name = "F " + Guid.NewGuid().ToString("N");
 			using (var imap = LoggedIn())
 			{
 				imap.CreateFolder(name);
@@ -74,14 +85,14 @@ namespace System.Net.EMail.Tests
 				imap.CreateFolder(name + "/Copies");
 				imap.SelectedFolder = name;
 				imap.AppendMessage(Servers.Message("first", "one"));
-				imap.AppendMessage(Servers.Message("second", "two\r\nlines"));
+				imap.AppendMessage(Servers.Message("second", "tw\u00f6\r\n.\r\nlines"));
 				var uids = imap.UniqueId();
 				Assert.Equal(new[] { 1, 2 }, uids.Keys.OrderBy(k => k));
 				Assert.Equal(uids[2], imap.UniqueId(2));
 				Assert.Equal("first", Servers.Subject(imap.Fetch(1)));
-				Assert.Equal("two\r\nlines\r\n", imap.Fetch(uids[2]).Body.ToString());
+				Assert.Equal("tw\u00f6\r\n.\r\nlines\r\n", imap.Fetch(uids[2]).Body.ToString());
 				Assert.Equal(new[] { "first", "second" }, imap.Fetch(new[] { 1, 2 }).OrderBy(m => m.Key).Select(m => Servers.Subject(m.Value)));
-				Assert.Equal(new[] { "one\r\n", "two\r\nlines\r\n" }, imap.Fetch(new[] { uids[1], uids[2] }).OrderBy(m => m.Key).Select(m => m.Value.Body.ToString()));
+				Assert.Equal(new[] { "one\r\n", "tw\u00f6\r\n.\r\nlines\r\n" }, imap.Fetch(new[] { uids[1], uids[2] }).OrderBy(m => m.Key).Select(m => m.Value.Body.ToString()));
 
 				imap.AddFlags(uids[1], new[] { @"\Flagged" });
 				imap.AddFlags(2, new[] { @"\Deleted" });

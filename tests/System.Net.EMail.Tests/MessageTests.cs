@@ -29,7 +29,7 @@ namespace System.Net.EMail.Tests
 			File.WriteAllBytes(file.FullName, bytes);
 			var msg = new EMailMessage();
 			msg.Headers.Add("subject", "composed");
-			msg.Body.Append("Hello\r\n");
+			msg.Body.Append("Gr\u00fc\u00dfe\r\n");
 			msg.Parts.Add(file.ToAttachment());
 			Assert.Equal(msg.ToString(), msg.ToString());
 
@@ -40,7 +40,7 @@ namespace System.Net.EMail.Tests
 			Assert.Equal("composed", loaded.Headers[0].Value);
 			Assert.Equal(msg.MultipartBoundary, loaded.MultipartBoundary);
 			Assert.Equal(2, loaded.Parts.Count);
-			Assert.Equal("Hello\r\n", loaded.Parts[0].Body.ToString());
+			Assert.Equal("Gr\u00fc\u00dfe\r\n", loaded.Parts[0].Body.ToString());
 			Assert.Equal(msg.Parts[0].Headers, loaded.Parts[1].Headers);
 			Assert.Equal(bytes, Convert.FromBase64String(loaded.Parts[1].Body.ToString()));
 		}
@@ -49,8 +49,9 @@ namespace System.Net.EMail.Tests
 		public void LoadsSingleAndMultipartMessages()
 		{
 			var single = EMailMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(
-				"Subject: a long\r\n\tsubject\r\nFrom: a@b.org\r\n\r\nline one\r\nline two\r\n")));
-			Assert.Equal(2, single.Headers.Count);
+				"Subject: a long\r\n\tsubject\r\nFrom: a@b.org\r\nReceived: by b.org;\r\n Fri, 11 Dec 2026 10:00:00 +0000\r\n\r\nline one\r\nline two\r\n")));
+			Assert.Equal(3, single.Headers.Count);
+			Assert.EndsWith("10:00:00 +0000", single.Headers[2].Value);
 			Assert.StartsWith("a long", single.Headers[0].Value);
 			Assert.EndsWith("subject", single.Headers[0].Value);
 			Assert.Equal("line one\r\nline two\r\n", single.Body.ToString());
@@ -62,6 +63,12 @@ namespace System.Net.EMail.Tests
 			Assert.Equal("first\r\n", multi.Parts[0].Body.ToString());
 			Assert.Equal("text/html", multi.Parts[1].Headers[0].Value);
 			Assert.Equal("<p>second</p>\r\n", multi.Parts[1].Body.ToString());
+
+			var preamble = EMailMessage.LoadString("Content-Type: multipart/mixed; boundary=XyZ\r\n\r\nThis is a multi-part message in MIME format.\r\n" +
+				"--XyZ\r\nContent-Type: text/plain;\r\n name=\"notes 10:00.txt\"\r\n\r\nnotes\r\n--XyZ--\r\n");
+			var notes = Assert.Single(preamble.Parts);
+			Assert.EndsWith("name=\"notes 10:00.txt\"", Assert.Single(notes.Headers).Value);
+			Assert.Equal("notes\r\n", notes.Body.ToString());
 		}
 	}
 }

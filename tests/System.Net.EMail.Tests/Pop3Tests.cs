@@ -14,7 +14,7 @@ namespace System.Net.EMail.Tests
 		{
 			var subject = "pop3 " + Guid.NewGuid();
 			Dictionary<int, int> list;
-			Servers.Deliver(Servers.Message(subject, "one\r\ntwo\r\nthree"));
+			Servers.Deliver(Servers.Message(subject, "one\r\n.two\r\n.\r\nthr\u00e9e"));
 			using (var pop = new POP3Client())
 			{
 				pop.Connect(Servers.Host, port, encryption);
@@ -26,7 +26,7 @@ namespace System.Net.EMail.Tests
 
 				var msg = pop.Retrieve(id);
 				Assert.Equal(subject, Servers.Subject(msg));
-				Assert.Equal("one\r\ntwo\r\nthree\r\n", msg.Body.ToString());
+				Assert.Equal("one\r\n.two\r\n.\r\nthr\u00e9e\r\n", msg.Body.ToString());
 				Assert.Equal("one\r\n", pop.Retrieve(id, 1).Body.ToString());
 
 				pop.Delete(id);
@@ -37,7 +37,7 @@ namespace System.Net.EMail.Tests
 			using (var pop = new POP3Client())
 			{
 				pop.Connect(Servers.Host, port, encryption);
-				pop.Login(Servers.User, Servers.Password);
+				pop.Login(Servers.QuotingUser, Servers.QuotingPassword);
 				Assert.Equal(list.Count - 1, pop.List().Count);
 				pop.Quit();
 			}

@@ -9,6 +9,8 @@ namespace System.Net.EMail.Tests
 	static class Servers
 	{
 		public const string Host = "localhost", User = "test", Password = "secret";
+		// A second user of the same mailbox, whose password needs escaping and UTF-8.
+		public const string QuotingUser = "quoting", QuotingPassword = "pa\\ss\"w\u00f6rd";
 		public const ushort Imap = 10143, Imaps = 10993, Pop3 = 10110, Pop3s = 10995;
 		public const ushort Smtp = 10025, Smtps = 10465, SmtpPlainOnly = 10587;
 		public static readonly EMailAddress Address = EMailAddress.Parse("test@localhost");
