@@ -79,16 +79,14 @@ namespace System.Net.EMail
 					msg.Headers.Add("MIME-Version", "1.0");
 
 				//Skip blank lines and the preamble
-				string tryingLine;
 				do
 				{
 					if ((line = reader.ReadLine()) == null)
 						break;
 
-					tryingLine = line.Trim();
-					line = tryingLine;
+					line = line.Trim();
 				}
-				while (!tryingLine.StartsWith("--"));
+				while (!line.StartsWith("--"));
 
 				if (line == null)
 					return msg;

@@ -328,7 +328,7 @@ namespace System.Net.EMail
         public void AppendMessage(EMailMessage msg)
         {
             string response;
-            string content = msg.ToString((string)null);
+            string content = msg.ToString();
             content = content.Substring(0, content.Length - 3).Trim();
 
             string id = string.Format("A{0}", rng.Next());

@@ -67,9 +67,8 @@ namespace System.Net.EMail
       string response;
       if (this.Encryption == Encryption.SSL)
       {
-        Stream str = new SslStream(this.tcp.GetStream(), true);
-        this.stream = str;
-        ((SslStream)str).AuthenticateAsClient(this.hostname);
+        this.stream = new SslStream(this.tcp.GetStream(), true);
+        ((SslStream)this.stream).AuthenticateAsClient(this.hostname);
 
         this.reader = new StreamReader(this.stream, Encoding.ASCII, false, 65535, true);
         this.writer = new StreamWriter(this.stream, new UTF8Encoding(false), 65535, true)
@@ -299,9 +298,7 @@ namespace System.Net.EMail
         if (response.StartsWith("250 "))
           break;
 
-        string _response;
-        if ((_response = this.reader.ReadLine()) == null) break;
-        response = _response;
+        if ((response = this.reader.ReadLine()) == null) break;
       }
       this.helo_sent = this.ehlo_sent = true;
     }
@@ -578,7 +575,7 @@ namespace System.Net.EMail
 
       this.DebugLogger?.WriteLine("C: *****");
       this.DebugLogger?.Flush();
-      this.writer.Write(Regex.Replace(msg.ToString((string)null), @"^\.(?!\r\n\z)", "..", RegexOptions.Multiline));
+      this.writer.Write(Regex.Replace(msg.ToString(), @"^\.(?!\r\n\z)", "..", RegexOptions.Multiline));
       this.writer.Flush();
 
       response = this.reader.ReadLine();
