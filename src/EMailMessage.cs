@@ -63,11 +63,11 @@ namespace System.Net.EMail
 				{
 					multipart = true;
 
-					foreach (var i in h.Value.Split(';'))
+					foreach (var segment in h.Value.Split(';'))
 					{
-						var x = i.Trim();
-						if (x.ToLower().StartsWith("boundary="))
-							msg.MultipartBoundary = x.Substring(9).Trim().Trim('"', '\'').Trim();
+						var parameter = segment.Trim();
+						if (parameter.ToLower().StartsWith("boundary="))
+							msg.MultipartBoundary = parameter.Substring(9).Trim().Trim('"', '\'').Trim();
 					}
 				}
 			}
